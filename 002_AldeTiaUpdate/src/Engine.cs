@@ -42,9 +42,15 @@ namespace AldeTia.Update {
   }
   public void SealAtRest(){ Rest(Update()); progress("Da kiem tra xong.",100); }
   void Rest(Release rel){ foreach(Entry e in rel.files) if(e.sealedAsset&&File.Exists(Security.Resolve(root,e.path))) File.Delete(Security.Resolve(root,e.path)); }
-  void Unseal(Release rel){ foreach(Entry e in rel.files) if(e.sealedAsset){ string target=Security.Resolve(root,e.path); Directory.CreateDirectory(Path.GetDirectoryName(target));
-    using(FileStream o=new FileStream(target,FileMode.Create,FileAccess.Write)) foreach(Block b in e.blocks){ byte[] d=Cipher.Open(File.ReadAllBytes(Vault(b)),contentKey); Check(d,b.hash); o.Write(d,0,d.Length); }
-    if(Security.HashFile(target)!=e.hash) throw new InvalidDataException("Tai nguyen sai: "+e.path); } }
+  void Unseal(Release rel){ foreach(Entry e in rel.files) if(e.sealedAsset){ string target=Security.Resolve(root,e.path); Directory.CreateDirectory(Path.GetDirectoryName(target)); Assemble(target,e,b=>Cipher.Open(File.ReadAllBytes(Vault(b)),contentKey)); } }
+  /// <summary>
+  /// Writes an entry's plain blocks to file, checking each block and then the whole file against
+  /// the release's hashes.
+  /// </summary>
+  static void Assemble(string file,Entry e,Func<Block,byte[]> plain){
+   using(FileStream o=new FileStream(file,FileMode.Create,FileAccess.Write)) foreach(Block b in e.blocks){ byte[] d=plain(b); Check(d,b.hash); o.Write(d,0,d.Length); }
+   if(Security.HashFile(file)!=e.hash) throw new InvalidDataException("File sai hash: "+e.path);
+  }
   static void Check(byte[] data,string hash){ if(Security.Hash(data)!=hash) throw new InvalidDataException("Block tai ve sai hash"); }
   /// <summary>
   /// A file counts as current when its size and last-write time match the scan cache, else when it
@@ -78,8 +84,7 @@ namespace AldeTia.Update {
     if(e.sealedAsset){ foreach(Block b in e.blocks) if(!Current(cache,"element/.patch/"+b.cipherHash,Vault(b),b.cipherSize,b.cipherHash)){ byte[] d=feed.Get("sealed/"+b.cipherHash+".bin",b.cipherSize); Check(d,b.cipherHash); Codec.Atomic(Vault(b),d); } continue; }
     string target=Security.Resolve(root,e.path); if(File.Exists(target)&&(e.mode=="seed"||Current(cache,e.path,target,e.size,e.hash))) continue;
     string staged=State("staging/"+changes.Count); changes.Add(e);
-    using(FileStream o=new FileStream(staged,FileMode.Create,FileAccess.Write)) foreach(Block b in e.blocks){ byte[] d=feed.Get("objects/"+b.hash,Publisher.BlockSize); Check(d,b.hash); o.Write(d,0,d.Length); }
-    if(Security.HashFile(staged)!=e.hash) throw new InvalidDataException("File tai ve sai: "+e.path);
+    Assemble(staged,e,b=>feed.Get("objects/"+b.hash,Publisher.BlockSize));
    }
    if(changes.Count>0){ progress("Dang cap nhat "+changes.Count+" file...",90); Journal j=new Journal{previous=Receipt()};
     foreach(Entry e in changes) j.changes.Add(new Change{path=e.path,existed=File.Exists(Security.Resolve(root,e.path))});
