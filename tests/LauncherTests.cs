@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Windows.Forms;
 using AldeTia.Update;
 using Xunit;
 
@@ -35,6 +36,11 @@ public class LauncherTests {
    Assert.Equal(0.8f, play.UiScale, 3);
    Assert.Equal(new Rectangle(211, 275, 145, 42), play.Bounds);
    Assert.Equal(58, Field<LauncherCanvas>(l, "canvas").Box(0, 0, 1, 72).Height);
+   // The canvas passes a hit in the form's 6-pixel resize band on to the form (HTTRANSPARENT).
+   l.Show(); LauncherCanvas canvas = Field<LauncherCanvas>(l, "canvas");
+   Func<int, int, int> hit = (x, y) => { Point p = l.PointToScreen(new Point(x, y)); object[] m = { Message.Create(canvas.Handle, 0x84, IntPtr.Zero, (IntPtr)((p.Y << 16) | (p.X & 0xffff))) };
+    Call(canvas, "WndProc", m); return (int)((Message)m[0]).Result; };
+   Assert.Equal(-1, hit(2, 300)); Assert.NotEqual(-1, hit(500, 300));
   }
  }
 
