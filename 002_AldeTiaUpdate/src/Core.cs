@@ -146,7 +146,7 @@ namespace AldeTia.Update {
     using(HttpWebResponse res=(HttpWebResponse)req.GetResponse()){ if(res.StatusCode!=HttpStatusCode.OK || res.ContentLength>limit) throw new InvalidDataException("HTTP response rejected");
      // The limit is also checked while reading, because Content-Length can be missing or wrong.
      using(Stream s=res.GetResponseStream()) using(MemoryStream m=new MemoryStream()){ byte[] b=new byte[65536]; int n; while((n=s.Read(b,0,b.Length))>0){ if(m.Length+n>limit) throw new InvalidDataException("Response too large"); m.Write(b,0,n);} return m.ToArray(); }
-    } } catch(WebException e){ last=e; if(i<2) Thread.Sleep(500*(i+1)); } }
+    } } catch(WebException e){ last=e; if(e.Response!=null) e.Response.Close(); if(i<2) Thread.Sleep(500*(i+1)); } }
    throw new IOException("Khong tai duoc ban cap nhat.",last);
   }
  }
