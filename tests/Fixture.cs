@@ -6,9 +6,10 @@ using AldeTia.Update;
 // Shared by the tests: one signing key a run (a 3072-bit key takes seconds under Mono), and made
 // client and host folders in a temp folder of their own.
 static class Fixture {
- static string privateKey;
  public static readonly byte[] ContentKey = Random(32);
- public static string PrivateKey { get { if (privateKey == null) using (RSACryptoServiceProvider r = Security.Rsa()) privateKey = r.ToXmlString(true); return privateKey; } }
+ // Made once by the type initializer, so test classes running in parallel share the same key.
+ public static readonly string PrivateKey = NewKey();
+ static string NewKey() { using (RSACryptoServiceProvider r = Security.Rsa()) return r.ToXmlString(true); }
  public static string PublicKey { get { using (RSACryptoServiceProvider r = Security.Rsa()) { r.FromXmlString(PrivateKey); return r.ToXmlString(false); } } }
  public static byte[] Random(int n) { byte[] b = new byte[n]; new System.Random(n).NextBytes(b); return b; }
  public static string Folder() { string d = Path.Combine(Path.GetTempPath(), "aldetia-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
