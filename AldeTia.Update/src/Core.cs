@@ -177,12 +177,12 @@ namespace AldeTia.Update {
    Release rel=new Release(); rel.version=version; rel.expiresUtc=DateTime.UtcNow.AddDays(30).ToString("o"); rel.executable=options.executable; rel.executable32=options.executable32; rel.arguments=options.arguments;
    if(options.sealAssets)rel.schema=2;
    foreach(string root in options.roots) foreach(string file in Walk(Security.Resolve(source,root))) {
-    string rel2=file.Substring(source.Length+1).Replace('\\','/');
+    string relativePath=file.Substring(source.Length+1).Replace('\\','/');
     // A managedUserdata rule overrides exclude, so element/userdata/server/ is published even
     // though element/userdata/ is excluded.
-    bool keep=false,drop=false; foreach(string r in options.managedUserdata) if(Match(rel2,r)) keep=true; foreach(string ex in options.exclude) if(Match(rel2,ex)) drop=true;
+    bool keep=false,drop=false; foreach(string r in options.managedUserdata) if(Match(relativePath,r)) keep=true; foreach(string ex in options.exclude) if(Match(relativePath,ex)) drop=true;
     if(drop&&!keep) continue;
-    log(rel2); Entry e=new Entry{path=rel2,mode="managed",sealedAsset=options.sealAssets&&Vault.Asset(rel2)};
+    log(relativePath); Entry e=new Entry{path=relativePath,mode="managed",sealedAsset=options.sealAssets&&Vault.Asset(relativePath)};
     using(FileStream s=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read)) using(SHA256 all=SHA256.Create()) {
      byte[] data=new byte[BlockSize]; int n;
      while((n=ReadBlock(s,data))>0){ byte[] chunk=new byte[n]; Buffer.BlockCopy(data,0,chunk,0,n); all.TransformBlock(chunk,0,n,null,0); e.size+=n; string h=Security.Hash(chunk);
@@ -193,10 +193,10 @@ namespace AldeTia.Update {
        // parse or decrypt failure is swallowed and the block is sealed again.
        if(File.Exists(indexPath)) try{ Block old=Codec.Read<Block>(indexPath); string p=Security.Resolve(output,"sealed/"+old.cipherHash+".bin"); byte[] b=File.ReadAllBytes(p); if(Security.Hash(b)==old.cipherHash&&Security.Hash(Cipher.Open(b,contentKey))==h) encrypted=b; }catch{}
        if(encrypted==null) encrypted=Cipher.Seal(chunk,contentKey);
-       block.cipherHash=Security.Hash(encrypted); block.cipherSize=encrypted.Length; string p2=Security.Resolve(output,"sealed/"+block.cipherHash+".bin");
+       block.cipherHash=Security.Hash(encrypted); block.cipherSize=encrypted.Length; string sealedPath=Security.Resolve(output,"sealed/"+block.cipherHash+".bin");
        // The index file maps a plain hash to its cipher block, so the next publish can find the
        // earlier ciphertext without sealing the block again.
-       if(!File.Exists(p2)||Security.HashFile(p2)!=block.cipherHash) Codec.Atomic(p2,encrypted); Codec.Save(indexPath,block);
+       if(!File.Exists(sealedPath)||Security.HashFile(sealedPath)!=block.cipherHash) Codec.Atomic(sealedPath,encrypted); Codec.Save(indexPath,block);
       } else { string objectPath=Security.Resolve(output,"objects/"+h); if(!File.Exists(objectPath)||Security.HashFile(objectPath)!=h) Codec.Atomic(objectPath,chunk); }
      }
      all.TransformFinalBlock(new byte[0],0,0); e.hash=BitConverter.ToString(all.Hash).Replace("-","").ToLowerInvariant();
