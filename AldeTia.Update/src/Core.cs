@@ -119,8 +119,8 @@ namespace AldeTia.Update {
    foreach(Entry f in r.files){ Relative(f.path); if(!f.path.StartsWith("element/",StringComparison.OrdinalIgnoreCase) || f.path.StartsWith("element/.patch",StringComparison.OrdinalIgnoreCase) || !seenPaths.Add(f.path) || !IsHash(f.hash) || f.size<0 || f.blocks==null || (f.mode!="managed"&&f.mode!="seed")) throw new InvalidDataException("Muc file khong hop le");
     if(f.sealedAsset){ if(r.schema!=2 || !Vault.Asset(f.path) || f.mode!="managed") throw new InvalidDataException("Pham vi tai nguyen ma hoa khong hop le"); }
     // Block sizes must add up to the entry size; checked arithmetic throws instead of wrapping on
-    // overflow. Each block is 1 to 1048576 bytes, matching Publisher.BlockSize.
-    long total=0; foreach(Block b in f.blocks){ if(!IsHash(b.hash)||b.size<1||b.size>1048576) throw new InvalidDataException("Block khong hop le"); if(f.sealedAsset&&(!IsHash(b.cipherHash)||b.cipherSize!=Cipher.EncodedSize(b.size))) throw new InvalidDataException("Encrypted block invalid"); total=checked(total+b.size); }
+    // overflow. Each block is 1 byte to Publisher.BlockSize.
+    long total=0; foreach(Block b in f.blocks){ if(!IsHash(b.hash)||b.size<1||b.size>Publisher.BlockSize) throw new InvalidDataException("Block khong hop le"); if(f.sealedAsset&&(!IsHash(b.cipherHash)||b.cipherSize!=Cipher.EncodedSize(b.size))) throw new InvalidDataException("Encrypted block invalid"); total=checked(total+b.size); }
     if(total!=f.size) throw new InvalidDataException("Kich thuoc file sai");
     if(f.path.Equals(r.executable,StringComparison.OrdinalIgnoreCase)&&f.mode=="managed") foundExe=true;
     if(f.path.Equals(r.executable32,StringComparison.OrdinalIgnoreCase)&&f.mode=="managed") foundExe32=true;
@@ -161,7 +161,7 @@ namespace AldeTia.Update {
   /// <summary>
   /// Publishing stops on any reparse point rather than following it.
   /// </summary>
-  static IEnumerable<string> Walk(string root) { if(File.Exists(root)) yield return root; else { string[] entries=Directory.GetFileSystemEntries(root); foreach(string entry in entries) { if((File.GetAttributes(entry)&FileAttributes.ReparsePoint)!=0) throw new IOException("Symlink/junction bi tu choi: "+entry); if(Directory.Exists(entry)) foreach(string child in Walk(entry)) yield return child; else yield return entry; } } }
+  static IEnumerable<string> Walk(string root) { if(File.Exists(root)) yield return root; else { foreach(string entry in Directory.GetFileSystemEntries(root)) { if((File.GetAttributes(entry)&FileAttributes.ReparsePoint)!=0) throw new IOException("Symlink/junction bi tu choi: "+entry); if(Directory.Exists(entry)) foreach(string child in Walk(entry)) yield return child; else yield return entry; } } }
   public static Release Publish(string source,string output,string privateKey,long version,PublishSettings options,Action<string> log) { return Publish(source,output,privateKey,version,options,log,null); }
   public static Release Publish(string source,string output,string privateKey,long version,PublishSettings options,Action<string> log,byte[] contentKey) {
    source=Path.GetFullPath(source).TrimEnd('\\','/'); output=Path.GetFullPath(output);

@@ -54,7 +54,7 @@ internal class Launcher : Form
         sideSettings = ButtonAt("Cài đặt launcher", 15, 316, 194, 44, () => Page("settings"), "settings");
         ButtonAt("Thư mục game", 15, 367, 194, 44, OpenGameFolder, "folder");
         heroPlay = ButtonAt("VÀO GAME", 264, 344, 181, 53, () => Run(true)); heroPlay.Primary = true; homeControls.Add(heroPlay);
-        var all = ButtonAt("Xem tất cả tin tức  →", 1010, 485, 230, 28, () => Page("news")); homeControls.Add(all);
+        homeControls.Add(ButtonAt("Xem tất cả tin tức  →", 1010, 485, 230, 28, () => Page("news")));
         ButtonAt("Hướng dẫn", 246, 576, 322, 82, () => OpenLink(skin.guideUrl, "Hướng dẫn"), "news", "Khởi đầu hành trình của bạn").Card = true;
         ButtonAt("Cộng đồng", 580, 576, 322, 82, () => OpenLink(skin.communityUrl, "Cộng đồng"), "community", "Kết nối cùng các tiên hữu").Card = true;
         ButtonAt("Hỗ trợ", 914, 576, 343, 82, () => OpenLink(skin.supportUrl, "Hỗ trợ"), "support", "Đồng hành trên mọi hành trình").Card = true;
@@ -87,7 +87,7 @@ internal class Launcher : Form
             HttpFeed feed = new HttpFeed(trust.baseUrl);
             Engine engine = new Engine(root, feed, trust.publicKeyXml,
                 (message, percent) => worker.ReportProgress(percent, message),
-                string.IsNullOrEmpty(trust.contentKey) ? (byte[])null : Convert.FromBase64String(trust.contentKey));
+                string.IsNullOrEmpty(trust.contentKey) ? null : Convert.FromBase64String(trust.contentKey));
             // Everything after taking the lock, including waiting for the game session to end,
             // runs while it is held, and the lock is released even when a step throws.
             using (engine.Lock())
